@@ -11,7 +11,7 @@ namespace DiscoveryTool.DataAccess
 {
     class IclsUtils
     {
-        public const string ICLS_REG_KEY_PATH = @"SOFTWARE\\Intel\\iCLS Client\\Version";
+        public const string ICLS_REG_KEY_PATH = @"SOFTWARE\Intel\iCLS Client\Version";
         public const string ICLS_REG_VALUE_NAME = @"buildNumber";
 
         public const string ICLS_ICLS_SVC_NAME = @"Intel(R) Capability Licensing Service TCP IP Interface";

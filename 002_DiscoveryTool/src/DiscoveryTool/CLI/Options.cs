@@ -33,10 +33,14 @@ namespace DiscoveryTool.CLI
         [Option("directory", HelpText = "")]
         public string Directory { get; set; }
 
-        [HelpOption]
+        /// <summary>
+        /// The parse that the usage text reports on. Program sets it.
+        /// </summary>
+        public ParserResult<Options> ParserResult { get; set; }
+
         public string GetUsage()
         {
-            return CommandLine.Text.HelpText.AutoBuild(this, current => CommandLine.Text.HelpText.DefaultParsingErrorsHandler(this, current));
+            return CommandLine.Text.HelpText.AutoBuild(ParserResult, current => CommandLine.Text.HelpText.DefaultParsingErrorsHandler(ParserResult, current), example => example);
         }
     }
 }

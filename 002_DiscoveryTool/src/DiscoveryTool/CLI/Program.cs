@@ -31,11 +31,21 @@ namespace DiscoveryTool.CLI
             FileExtractor.Init("DiscoveryTool.CLI", currentDomain: CurrentDomain);
         }
 
+        /// <summary>
+        /// Mono compiles a method before it runs the class constructor, so the code that needs
+        /// the embedded assemblies stays out of Main until the resolver is registered.
+        /// </summary>
         static void Main(string[] args)
+        {
+            Run(args);
+        }
+
+        static void Run(string[] args)
         {
             var options = new Options();
 
-            if (!Parser.Default.ParseArguments(args, options))
+            options.ParserResult = Parser.Default.ParseArguments(() => options, args);
+            if (options.ParserResult.Tag == ParserResultType.NotParsed)
             {
                 // Error parsing and CommandLine already printed the error to console
                 options.GetUsage();
@@ -168,9 +178,9 @@ namespace DiscoveryTool.CLI
             if ((BizLogic.ReKeyStatus.NOT_RELEVANT != BizLogic.reKeyStatus) &&
                 (BizLogic.ReKeyStatus.REKEY_STATUS_ERROR != BizLogic.reKeyStatus))
             {
-                // Any status other than NONE, once NOT_RELEVANT and error have been excluded,
-                // counts as a re-key being needed.
-                bool reKeyNeeded = BizLogic.ReKeyStatus.NONE != BizLogic.reKeyStatus;
+                // Any status other than REKEY_SUCCESSFULL, once NOT_RELEVANT and error have been
+                // excluded, counts as a re-key being needed.
+                bool reKeyNeeded = BizLogic.ReKeyStatus.REKEY_SUCCESSFULL != BizLogic.reKeyStatus;
                 log.log($"Re-Key needed: {(reKeyNeeded ? "True" : "False")}");
                 if (reKeyNeeded)
                 {
@@ -249,7 +259,7 @@ namespace DiscoveryTool.CLI
 
             System.Console.WriteLine(@"*** Risk Assessment ***");
             System.Console.WriteLine($@"Based on the analysis performed by this tool: {BizLogic.riskFullNames(BizLogic.currentRisk)}");
-            if ((BizLogic.reKeyStatus != BizLogic.ReKeyStatus.NOT_RELEVANT) && (BizLogic.ReKeyStatus.NONE != BizLogic.reKeyStatus))
+            if ((BizLogic.reKeyStatus != BizLogic.ReKeyStatus.NOT_RELEVANT) && (BizLogic.ReKeyStatus.REKEY_SUCCESSFULL != BizLogic.reKeyStatus))
             {
                 System.Console.WriteLine(BizLogic.ReKeyStatusToString(BizLogic.reKeyStatus));
             }
