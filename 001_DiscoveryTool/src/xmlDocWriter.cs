@@ -19,7 +19,7 @@ namespace DiscoveryTool
                 var fileName = filePath + "\\SA-00086-" + OsData.ComputerName + "-" + date.ToString("yyyy-MM-dd-HH-mm-ss") + ".xml";
                 using (var writer = XmlWriter.Create(fileName, new XmlWriterSettings { Indent = true }))
                 {
-                    StartKey(writer, "INTEL-SA-00086 Discovery Tool");
+                    StartKey(writer, registryWriter.path.Substring(registryWriter.path.LastIndexOf('\\') + 1));
                     WriteValue(writer, "Scan Date", date.ToString());
                     WriteValue(writer, "Computer Name", OsData.ComputerName);
                     WriteValue(writer, "Application Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());

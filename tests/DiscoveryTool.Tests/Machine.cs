@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
@@ -64,13 +65,13 @@ namespace DiscoveryTool.Tests
         /// </summary>
         public static Report Scan()
         {
-            var report = new Report { Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) };
-            Directory.CreateDirectory(report.Folder);
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var report = new Report();
             var console = new StringWriter();
             Console.SetOut(console);
             DateTime logTime = DateTime.Now;
             BizLogic.AssessRisk();
-            var log = new logWriter(report.Folder, logTime);
+            var log = new logWriter(folder, logTime);
             log.start();
             log.log_system_info(DataAccess.OsData.ComputerName, DataAccess.OsData.ComputerManufacturer, DataAccess.OsData.ComputerModel, DataAccess.OsData.CpuBrandstring, DataAccess.OsData.OsVersion);
             if (VproData.MeDriver.errorCode == 0)
@@ -80,13 +81,15 @@ namespace DiscoveryTool.Tests
             log.log("Status: " + BizLogic.riskFullNames(BizLogic.currentRisk));
             BizLogic.SetReKeyStatus();
             typeof(CLI.Program).GetMethod("WriteToConsole", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            xmlDocWriter.writeDoc(report.Folder, logTime);
+            xmlDocWriter.writeDoc(folder, logTime);
             registryWriter.writeRegistry();
             log.stop();
 
             report.Console = console.ToString();
-            report.Log = File.ReadAllText(Directory.GetFiles(report.Folder, "*.log")[0]);
-            report.Xml = File.ReadAllText(Directory.GetFiles(report.Folder, "*.xml")[0]);
+            report.Files = Directory.GetFiles(folder).Select(Path.GetFileName).ToArray();
+            report.Log = File.ReadAllText(Directory.GetFiles(folder, "*.log")[0]);
+            report.Xml = File.ReadAllText(Directory.GetFiles(folder, "*.xml")[0]);
+            Directory.Delete(folder, true);
             report.ReKeyStatus = BizLogic.reKeyStatus.ToString();
             using (var key = Registry.LocalMachine.OpenSubKey(registryWriter.path))
             {
@@ -105,12 +108,16 @@ namespace DiscoveryTool.Tests
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Intel\Setup and Configuration Software", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Intel\iCLS Client", false);
-            using (var intel = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Intel"))
+            foreach (var parent in new[] { @"SOFTWARE\Intel", "SOFTWARE" })
             {
-                if (intel != null && intel.SubKeyCount == 0)
+                using (var key = Registry.LocalMachine.OpenSubKey(parent))
                 {
-                    Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\Intel");
+                    if (key == null || key.SubKeyCount > 0 || key.ValueCount > 0)
+                    {
+                        return;
+                    }
                 }
+                Registry.LocalMachine.DeleteSubKey(parent);
             }
         }
     }
@@ -118,6 +125,7 @@ namespace DiscoveryTool.Tests
     [Serializable]
     public class Report
     {
-        public string Folder, Console, Log, Xml, ReKeyStatus, SystemRisk, SystemRiskValue, RecoveryVersion;
+        public string[] Files;
+        public string Console, Log, Xml, ReKeyStatus, SystemRisk, SystemRiskValue, RecoveryVersion;
     }
 }

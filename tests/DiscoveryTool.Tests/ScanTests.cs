@@ -148,6 +148,14 @@ namespace DiscoveryTool.Tests
         }
 
         [Fact]
+        public void ConsoleExplainsAVulnerableRatingWithTheEngine()
+        {
+            var console = Machine.Run(Machine.IntelPc + "HECI.Clients=MKHI,FWU\nHECI.FwVersion=3.0.1.1000\nHECI.Svn=1\n", Machine.Scan).Console;
+
+            Assert.Contains("This system is vulnerable.\nExplanation:\nThe detected version of the Intel(R) TXE firmware is considered vulnerable", console);
+        }
+
+        [Fact]
         public void LogFileHoldsTheMachineAndItsRisk()
         {
             var log = Machine.Run(Sample, Machine.Scan).Log;
@@ -161,7 +169,7 @@ namespace DiscoveryTool.Tests
         {
             var report = Machine.Run(Sample, Machine.Scan);
 
-            Assert.Equal(Path.GetFileNameWithoutExtension(Directory.GetFiles(report.Folder, "*.log")[0]), Path.GetFileNameWithoutExtension(Directory.GetFiles(report.Folder, "*.xml")[0]));
+            Assert.Equal(report.Files.Single(name => name.EndsWith(".log")).Replace(".log", ".xml"), report.Files.Single(name => name.EndsWith(".xml")));
             Assert.Contains("<Value Name=\"Computer Name\">TEST-PC</Value>", report.Xml);
             Assert.Contains("<Value Name=\"Processor\">Intel(R) Core(TM) i5</Value>", report.Xml);
             Assert.Contains("<Value Name=\"ME Version\">11.8.50.3425</Value>", report.Xml);
