@@ -1,5 +1,3 @@
-using System;
-
 namespace DiscoveryTool.DataAccess.MeData
 {
     /// <summary>
