@@ -30,10 +30,8 @@ namespace DiscoveryTool
                 {
                     WriteBaseInfoToRegistry(regKey);
                     WriteHwInfoToRegistry(regKey.CreateSubKey("Hardware Inventory", RegistryKeyPermissionCheck.ReadWriteSubTree));
-                    // FwVersions is dereferenced here. If it is null, the status subkey is never
-                    // written.
-                    WriteMeInfoToRegistry(regKey.CreateSubKey("ME Firmware Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions.OperationalFwVersion);
-                    WriteMeInfoToRegistry(regKey.CreateSubKey("ME Firmware Recovery Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions.RecoveryFwVersion);
+                    WriteMeInfoToRegistry(regKey.CreateSubKey("ME Firmware Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions?.OperationalFwVersion);
+                    WriteMeInfoToRegistry(regKey.CreateSubKey("ME Firmware Recovery Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions?.RecoveryFwVersion);
                     WriteStatusToRegistry(regKey.CreateSubKey("System Status", RegistryKeyPermissionCheck.ReadWriteSubTree));
                 }
             }

@@ -113,6 +113,7 @@ namespace DiscoveryTool.Tests
 
             Assert.Contains("Unable to determine platform type. Some DLL files are missing in the tool directory.", report.Console);
             Assert.Contains("<Value Name=\"System Risk Value\">11</Value>", report.Xml);
+            Assert.Equal("11", report.SystemRiskValue);
             Directory.Delete(folder, true);
         }
 
