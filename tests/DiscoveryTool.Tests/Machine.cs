@@ -60,8 +60,8 @@ namespace DiscoveryTool.Tests
         }
 
         /// <summary>
-        /// What Main runs after FileExtractor.Authenticate(), into a fresh folder; the registry
-        /// key it writes is read and removed.
+        /// What Main runs after FileExtractor.Authenticate() with -f, into a fresh folder; the
+        /// registry key it writes is read and removed.
         /// </summary>
         public static Report Scan()
         {

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Intel.Cyrator.Security.Authenticode;
 using Xunit;
@@ -16,6 +17,8 @@ namespace DiscoveryTool.Tests
 
             Assert.False(Authenticode.VerifyFileSignatureRootHash(signedFile, Authenticode.IntelHash));
             Assert.True(Authenticode.VerifyFileSignatureRootHash(signedFile, new[] { TestCertificateHash.ToLower() }));
+            Environment.SetEnvironmentVariable("DISCOVERYTOOL_TESTDIR", Path.GetDirectoryName(signedFile));
+            Assert.True(Authenticode.VerifyFileSignatureRootHash(Path.Combine("%DISCOVERYTOOL_TESTDIR%", "signed.exe"), new[] { TestCertificateHash }));
             Assert.False(Authenticode.VerifyFileTrust(signedFile));
             Assert.False(Authenticode.AuthernicateDLL(signedFile));
         }

@@ -188,6 +188,8 @@ namespace DiscoveryTool
             );
 
             acl.AddAccessRule(rule);
+            // Protected, so the parent folder's inheritable rules are not merged in.
+            acl.SetAccessRuleProtection(true, false);
 
             Directory.CreateDirectory(_dirName, acl);
             if (localization)

@@ -68,8 +68,7 @@ namespace DiscoveryTool.CLI
 
             // Turned into an absolute path because the child runs with the temp folder as its
             // working directory.
-            if (options.FilePath.Contains(@".\"))
-                options.FilePath = Directory.GetCurrentDirectory();
+            options.FilePath = Path.GetFullPath(options.FilePath);
 
             // Parent mode: unpack, relaunch, forward the child's exit code, and never run the
             // analysis here.
@@ -93,6 +92,11 @@ namespace DiscoveryTool.CLI
                     if (options.Noconsole)
                     {
                         extractorArgs.Add("-c");
+                    }
+
+                    if (options.WriteFile)
+                    {
+                        extractorArgs.Add("-f");
                     }
 
                     if (null != options.FilePath)
@@ -194,8 +198,11 @@ namespace DiscoveryTool.CLI
                 WriteToConsole();
             }
 
-            //Ensure the xml file is generated in case the registry is unchanged
-            xmlDocWriter.writeDoc(options.FilePath, logTime);
+            // write the xml file only when asked to
+            if (options.WriteFile)
+            {
+                xmlDocWriter.writeDoc(options.FilePath, logTime);
+            }
 
             // write to registry unless disabled
             if (!options.DontWriteRegistry)

@@ -209,7 +209,7 @@ namespace Intel.Cyrator.Security.Authenticode
                 throw new ArgumentException();
             }
 
-            var x509Certificate = X509Certificate.CreateFromSignedFile(fileName);
+            var x509Certificate = X509Certificate.CreateFromSignedFile(Environment.ExpandEnvironmentVariables(fileName));
             var certHashString = x509Certificate.GetCertHashString();
             
             return Array.Exists(hashes, valid => String.Equals(valid, certHashString, StringComparison.InvariantCultureIgnoreCase));
