@@ -167,6 +167,7 @@ namespace DiscoveryTool
                 }
                 catch
                 {
+                    Heci.Dispose();
                     reKeyStatus = ReKeyStatus.REKEY_STATUS_ERROR;
                     reKeyStatusError += "\nError while trying to check if re-key is needed.";
                     return;
@@ -230,6 +231,7 @@ namespace DiscoveryTool
             }
             else
             {
+                Heci.Dispose();
                 reKeyStatus = ReKeyStatus.REKEY_STATUS_ERROR;
                 reKeyStatusError += "\nError while trying to connect to ICLS client.";
                 return;
@@ -310,12 +312,12 @@ namespace DiscoveryTool
                 }
                 return;
             }
-            // Majors 3 and 6 through 11 are candidates. Any other major sets NOTVULNERABLE
-            // unconditionally, which can lower an earlier rating.
+            // Majors 3 and 6 through 11 are candidates. Any other major rates as not vulnerable,
+            // and only when nothing higher is already held.
             if (testedVer.Major >= 6 && testedVer.Major <=11 || testedVer.Major == 3)
             {
                 // For ME platforms with majors 6 to 10, the result depends only on the Full SKU
-                // and the version bounds, and it returns without the severity comparison.
+                // and the version bounds.
                 if (VproData.MeDriver.FwPlatformType == MeDriverData.PlatformType.ME && testedVer.Major >= 6 && testedVer.Major <=10)
                 {
                     if (VproData.MeDriver.FwuPlatformType == FwuInfo.PlatformType.Full)
@@ -337,16 +339,22 @@ namespace DiscoveryTool
                         }
                         else
                         {
-                            currentRisk = risks.DISCOVERY_VULNERABLE_PATCHED;
-                            VproData.MeDriver.errorCode = 101;
+                            if (currentRisk < risks.DISCOVERY_VULNERABLE_PATCHED)
+                            {
+                                currentRisk = risks.DISCOVERY_VULNERABLE_PATCHED;
+                                VproData.MeDriver.errorCode = 101;
+                            }
                             return;
                         }
 
                     }
                     else
                     {
-                        currentRisk = risks.NOTVULNERABLE;
-                        VproData.MeDriver.errorCode = 0;
+                        if (currentRisk < risks.NOTVULNERABLE)
+                        {
+                            currentRisk = risks.NOTVULNERABLE;
+                            VproData.MeDriver.errorCode = 0;
+                        }
                         return;
                     }
                 }
@@ -374,8 +382,11 @@ namespace DiscoveryTool
             }
             else
             {
-                currentRisk = risks.NOTVULNERABLE;
-                VproData.MeDriver.errorCode = 0;
+                if (currentRisk < risks.NOTVULNERABLE)
+                {
+                    currentRisk = risks.NOTVULNERABLE;
+                    VproData.MeDriver.errorCode = 0;
+                }
                 return;
             }
         }

@@ -26,7 +26,7 @@ namespace DiscoveryTool.DataAccess
         {
             // Returns false when the registry key, its value or the required version is missing;
             // true only for a build at or above MINIMAL_ICLS_VERSION.
-            var regKey = Registry.LocalMachine.OpenSubKey(ICLS_REG_KEY_PATH);
+            using (var regKey = Registry.LocalMachine.OpenSubKey(ICLS_REG_KEY_PATH))
             {
                 if (regKey == null)
                 {
@@ -155,6 +155,7 @@ namespace DiscoveryTool.DataAccess
             // pipe; the wait is then capped at 10 seconds.
             var output = pr.StandardOutput.ReadToEnd();
             pr.WaitForExit(10 * 1000);
+            pr.Dispose();
 
             var rgx = new Regex(MEINFO_REKEY_PATTERN);
             var m = rgx.Match(output);

@@ -69,9 +69,10 @@ namespace DiscoveryTool.DataAccess
                 IFwInfo meiHandle = null;
                 var meiClientNames = new[] { "MKHI", "MKHI_FIX", "FWU" };  // HECI client name
                 // The loop stops at the first client that answers and returns versions; otherwise
-                // meiHandle ends as the last one tried.
+                // meiHandle ends as the last one tried. Each earlier handle is released first.
                 foreach (var meiClientName in meiClientNames)
                 {
+                    ((HeciWrapper)meiHandle)?.Dispose();
                     meiHandle = new HeciWrapper(meiClientName);
                     Messages.WriteDebugLine($"{meiClientName} status: {meiHandle.GetStatus()}");
                     if (meiHandle.GetStatus() == HeciStatus.SUCCESS)
@@ -112,8 +113,7 @@ namespace DiscoveryTool.DataAccess
                     {
                         errorCode = 11;
                     }
-                    // Returning here skips the Dispose below, so the handles created in the loop
-                    // are not disposed on this path.
+                    ((HeciWrapper)meiHandle)?.Dispose();
                     return;
                 }
 

@@ -37,13 +37,11 @@ namespace DiscoveryTool.DataAccess
                     using (var ret = new ManagementObjectSearcher(sc, new SelectQuery("Win32_ComputerSystem")).Get())
                     {
                         var mo = ret.Cast<ManagementObject>().FirstOrDefault();
-                        // If mo is null the ?. turns the indexer result into null and the
-                        // assignment stores null, replacing the "Unknown" default; a null property
-                        // value instead makes ToString throw, and the catch below ends the
-                        // remaining queries.
-                        ComputerName = mo?["Name"].ToString();
-                        ComputerManufacturer = mo?["Manufacturer"].ToString();
-                        ComputerModel = mo?["Model"].ToString();
+                        // A missing object or a null property value stores "Unknown", so the
+                        // remaining queries still run.
+                        ComputerName = mo?["Name"]?.ToString() ?? "Unknown";
+                        ComputerManufacturer = mo?["Manufacturer"]?.ToString() ?? "Unknown";
+                        ComputerModel = mo?["Model"]?.ToString() ?? "Unknown";
                     }
 
                     // Only the first processor is read, so a machine with several sockets reports
@@ -51,14 +49,14 @@ namespace DiscoveryTool.DataAccess
                     using (var ret = new ManagementObjectSearcher(sc, new SelectQuery("Win32_Processor")).Get())
                     {
                         var mo = ret.Cast<ManagementObject>().FirstOrDefault();
-                        CpuBrandstring = mo?["Name"].ToString();
-                        CpuManufacturer = mo?["Manufacturer"].ToString();
+                        CpuBrandstring = mo?["Name"]?.ToString() ?? "Unknown";
+                        CpuManufacturer = mo?["Manufacturer"]?.ToString() ?? "Unknown";
                     }
 
                     using (var ret = new ManagementObjectSearcher(sc, new SelectQuery("Win32_OperatingSystem")).Get())
                     {
                         var mo = ret.Cast<ManagementObject>().FirstOrDefault();
-                        OsVersion = mo?["Caption"].ToString();
+                        OsVersion = mo?["Caption"]?.ToString();
                     }
                 }
             }
