@@ -159,10 +159,10 @@ namespace DiscoveryTool
             // REKEY_STATUS_ERROR.
             if (Heci.Status == HeciStatus.DRIVER_OPENED_SUCCESSFULLY)
             {
-                bool isReyKeySuccessfull = false;
+                bool isReKeySuccessful = false;
                 try
                 {
-                    isReyKeySuccessfull = Heci.IclsHeci.ICLS_IsReyKeySuccessful();
+                    isReKeySuccessful = Heci.IclsHeci.ICLS_IsReKeySuccessful();
                     Heci.Dispose();
                 }
                 catch
@@ -173,7 +173,7 @@ namespace DiscoveryTool
                     return;
                 }
 
-                if (isReyKeySuccessfull == true)
+                if (isReKeySuccessful == true)
                 {
                     reKeyStatus = ReKeyStatus.REKEY_SUCCESSFULL;
                     return;

@@ -20,7 +20,7 @@ namespace DiscoveryTool.Tests
             Environment.SetEnvironmentVariable("DISCOVERYTOOL_TESTDIR", Path.GetDirectoryName(signedFile));
             Assert.True(Authenticode.VerifyFileSignatureRootHash(Path.Combine("%DISCOVERYTOOL_TESTDIR%", "signed.exe"), new[] { TestCertificateHash }));
             Assert.False(Authenticode.VerifyFileTrust(signedFile));
-            Assert.False(Authenticode.AuthernicateDLL(signedFile));
+            Assert.False(Authenticode.AuthenticateDLL(signedFile));
         }
     }
 }

@@ -67,7 +67,7 @@ namespace DiscoveryTool
             var assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             foreach (var dllFile in dllFiles)
             {
-                if (!Authenticode.AuthernicateDLL(Path.Combine(assemblyDir, dllFile))) 
+                if (!Authenticode.AuthenticateDLL(Path.Combine(assemblyDir, dllFile))) 
                     throw new CertSignException(dllFile);
             }
         }

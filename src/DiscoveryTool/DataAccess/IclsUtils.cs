@@ -104,9 +104,9 @@ namespace DiscoveryTool.DataAccess
                 }
 
                 var response = (HttpWebResponse)req.GetResponse();
-                var respundStr = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                var responseStr = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
-                if (respundStr.Contains("<ps1:HealthCheckResult>0</ps1:HealthCheckResult>"))
+                if (responseStr.Contains("<ps1:HealthCheckResult>0</ps1:HealthCheckResult>"))
                 {
                     return true;
                 }

@@ -17,7 +17,7 @@ namespace DiscoveryTool.DataAccess.MeData
         /// <summary>
         /// Throws when the query fails, so that the caller reports an error rather than a result.
         /// </summary>
-        public bool ICLS_IsReyKeySuccessful()
+        public bool ICLS_IsReKeySuccessful()
         {
             int successful;
             if (HECI.IsReKeySuccessful(heci.handle, out successful) == false)

@@ -122,7 +122,7 @@ namespace Intel.Cyrator.Security.Authenticode
         /// Requires both a valid trust chain and an accepted certificate hash. With &amp;&amp;, the
         /// hash check only runs on files that passed trust verification.
         /// </summary>
-        public static bool AuthernicateDLL(string dllPath)
+        public static bool AuthenticateDLL(string dllPath)
         {
             return VerifyFileTrust(dllPath) && VerifyFileSignatureRootHash(dllPath, IntelHash);
         }
