@@ -99,7 +99,7 @@ namespace DiscoveryTool
         /// </summary>
         private static void LoadLocalizationFiles()
         {
-            var resourceFiles = new[]
+            var cultures = new[]
             {
                 "de",      //German
                 "en",      //English
@@ -113,14 +113,14 @@ namespace DiscoveryTool
                 "zh-Hant"  //Traditional Chinese
             };
 
-            foreach (var resourceFile in resourceFiles)
+            foreach (var culture in cultures)
             {
-                var dllFile = Path.Combine(_dirName, resourceFile);
-                Directory.CreateDirectory(dllFile);
+                var cultureDir = Path.Combine(_dirName, culture);
+                Directory.CreateDirectory(cultureDir);
 
                 CopyFromResourceToDisk(
-                    _namespace + "." + resourceFile + "-Intel-SA-00086-console-DLL.resources.dll",
-                    Path.Combine(dllFile, "Intel-SA-00086-console-DLL.resources.dll"));
+                    _namespace + "." + culture + "-Intel-SA-00086-console-DLL.resources.dll",
+                    Path.Combine(cultureDir, "Intel-SA-00086-console-DLL.resources.dll"));
             }
         }
 

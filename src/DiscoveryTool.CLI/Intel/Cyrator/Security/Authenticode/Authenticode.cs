@@ -138,19 +138,19 @@ namespace Intel.Cyrator.Security.Authenticode
                 throw new ArgumentException();
             }
 
-            var expandEnvironmentVariables = Environment.ExpandEnvironmentVariables(fileName);
-            IntPtr emptyStr = IntPtr.Zero;
+            var expandedFileName = Environment.ExpandEnvironmentVariables(fileName);
+            IntPtr actionId = IntPtr.Zero;
             IntPtr data = IntPtr.Zero;
 
             try
             {
                 // The action GUID is passed by pointer, so it is copied into unmanaged memory.
-                emptyStr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid)));
+                actionId = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid)));
                 data = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA)));
 
                 var fileInfo = new WINTRUST_FILE_INFO
                 {
-                    PcwszFilePath = expandEnvironmentVariables,
+                    PcwszFilePath = expandedFileName,
                     PgKnownSubject = IntPtr.Zero,
                     HFile = IntPtr.Zero,
                     CbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO))
@@ -177,10 +177,10 @@ namespace Intel.Cyrator.Security.Authenticode
                 Marshal.StructureToPtr(fileInfo, trustData.PFile, false);
                 // The third argument frees any structure already at the target, and this fresh
                 // allocation holds none.
-                Marshal.StructureToPtr(WINTRUST_ACTION_GENERIC_VERIFY_V2, emptyStr, true);
+                Marshal.StructureToPtr(WINTRUST_ACTION_GENERIC_VERIFY_V2, actionId, true);
                 Marshal.StructureToPtr(trustData, data, true);
 
-                var result = NativeMethods.WinVerifyTrust(IntPtr.Zero, emptyStr, data);
+                var result = NativeMethods.WinVerifyTrust(IntPtr.Zero, actionId, data);
 
                 return 0 == result;
             }
@@ -191,8 +191,8 @@ namespace Intel.Cyrator.Security.Authenticode
             }
             finally
             {
-                if (IntPtr.Zero != emptyStr)
-                    Marshal.FreeHGlobal(emptyStr);
+                if (IntPtr.Zero != actionId)
+                    Marshal.FreeHGlobal(actionId);
                 if (IntPtr.Zero != data)
                     Marshal.FreeHGlobal(data);
             }
