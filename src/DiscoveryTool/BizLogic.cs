@@ -284,8 +284,7 @@ namespace DiscoveryTool
             
             // Every version returned is evaluated, and the evaluators combine the results by
             // severity.
-            Version[] VersionSet = versions.GetAllVersions();
-            foreach(Version testedVer in VersionSet)
+            foreach(Version testedVer in versions.GetAllVersions())
             {
                 Messages.WriteDebugLine(String.Format("Firmware data: Maj: {0}, Min: {1}, Rev: {2}, Build: {3}",
                 testedVer.Major, testedVer.Minor, testedVer.Build, testedVer.Revision));
@@ -331,11 +330,9 @@ namespace DiscoveryTool
                              (testedVer >= new Version(8, 0, 0, 0) && testedVer < new Version(8, 1, 72, 3002)) ||
                              (testedVer.Major == 7 || testedVer.Major == 6) )
                         {
-                            {
-                                currentRisk = risks.DISCOVERY_VULNERABLE_NOT_PATCHED;
-                                VproData.MeDriver.errorCode = 100;
-                                return;
-                            }
+                            currentRisk = risks.DISCOVERY_VULNERABLE_NOT_PATCHED;
+                            VproData.MeDriver.errorCode = 100;
+                            return;
                         }
                         else
                         {

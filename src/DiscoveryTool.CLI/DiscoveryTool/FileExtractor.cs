@@ -78,8 +78,7 @@ namespace DiscoveryTool
         /// </summary>
         public static Assembly AssemblyResolveEventHandler(object sender, ResolveEventArgs args)
         {
-            var aName = new AssemblyName(args.Name);
-            var name = aName.Name;
+            var name = new AssemblyName(args.Name).Name;
             // For example, a request for "CommandLine" with namespace "DiscoveryTool.CLI" looks
             // for "DiscoveryTool.CLI.CommandLine.dll".
             var resourceName = _namespace + '.' + name + ".dll";
@@ -166,7 +165,7 @@ namespace DiscoveryTool
             var dirInfo = new DirectoryInfo(dirPath);
             return dirInfo.GetAccessControl(AccessControlSections.All)
                       .GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<AuthorizationRule>()
-                      .All(rule => ((SecurityIdentifier) (rule).IdentityReference).IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
+                      .All(rule => ((SecurityIdentifier)rule.IdentityReference).IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
         }
 
         /// <summary>

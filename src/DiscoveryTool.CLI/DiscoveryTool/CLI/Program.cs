@@ -27,8 +27,7 @@ namespace DiscoveryTool.CLI
         {
             DetectionErrorExitCode = 11;
 
-            AppDomain CurrentDomain = AppDomain.CurrentDomain;
-            FileExtractor.Init("DiscoveryTool.CLI", currentDomain: CurrentDomain);
+            FileExtractor.Init("DiscoveryTool.CLI", AppDomain.CurrentDomain);
         }
 
         /// <summary>
@@ -110,7 +109,7 @@ namespace DiscoveryTool.CLI
 
                     // The joined string starts with a space, for example " -n -c -p \"C:\out\"".
                     // Run then appends --directory.
-                    retVal = FileExtractor.Run(extractorArgs.Aggregate("", (acc, s) => acc = acc + " " + s), true);
+                    retVal = FileExtractor.Run(extractorArgs.Aggregate("", (acc, s) => acc + " " + s), true);
                 }
                 catch (IOException e)
                 {
