@@ -183,7 +183,7 @@ namespace DiscoveryTool
                     // These checks run in a fixed order, and the first failing prerequisite is the
                     // one reported. Only when the client and both services are present and running
                     // is the backend connection tested.
-                    if (IclsUtils.IsIclsRunning() == false)
+                    if (IclsUtils.IsIclsUpToDate() == false)
                     {
                         reKeyStatus = ReKeyStatus.ICLS_SW_NOT_RUNNING;
                         return;

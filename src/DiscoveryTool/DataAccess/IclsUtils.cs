@@ -22,7 +22,7 @@ namespace DiscoveryTool.DataAccess
 
         private const string MINIMAL_ICLS_VERSION = "1.47.715.0";
 
-        public static bool IsIclsRunning()
+        public static bool IsIclsUpToDate()
         {
             // Returns false when the registry key, its value or the required version is missing;
             // true only for a build at or above MINIMAL_ICLS_VERSION.
